@@ -146,8 +146,8 @@ public static class UpdateCore
                                                HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 if (!r.IsSuccessStatusCode) return (false, "the server answered " + (int)r.StatusCode);
-                await using var src = await r.Content.ReadAsStreamAsync(ct);
-                await using var dst = File.Create(part);
+                using var src = await r.Content.ReadAsStreamAsync(ct);
+                using var dst = File.Create(part);
                 var buf = new byte[81920];
                 long total = 0;
                 int n;
