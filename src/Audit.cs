@@ -1,0 +1,2 @@
+// SKELETON: to be written
+static class Audit { public static bool Sampling; public static void Run(string dir, float scale) {} }

@@ -1,0 +1,2 @@
+// SKELETON: to be written
+static class ClipSync { public static void Start() {} }

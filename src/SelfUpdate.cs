@@ -1,0 +1,2 @@
+// SKELETON: to be written
+static class SelfUpdate { public static void Start() {} public static void WatchUi() {} }

@@ -1,0 +1,2 @@
+// SKELETON: to be written
+static class ServiceHost { public static void Run() {} }
