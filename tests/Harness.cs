@@ -42,6 +42,7 @@ public static class H
         Environment.SetEnvironmentVariable("DALNELIO_STUB_LOG", Path.Combine(Temp, "stubs.log"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(Temp, "registry")).FullName);
         int port = FreePort();
         Server = "http://127.0.0.1:" + port;
         server = Process.Start(new ProcessStartInfo("dotnet",
@@ -121,6 +122,40 @@ public static class H
     }
 
     public static int Last(string id) => Sent(id).Select(x => x.seq).DefaultIfEmpty(0).Max();
+
+    // ---- this test process enrolled, with its link running (one identity for all in-process tests) ----
+
+    static string linked;
+    public static string Linked()
+    {
+        if (linked != null) return linked;
+        P.Enroll(Server, Key, "test-pc").GetAwaiter().GetResult();
+        linked = Settings.Current.DeviceId;
+        _ = Task.Run(Link.Loop);
+        Assert.True(Until(() => Device(linked).GetProperty("online").GetBoolean()), "the link did not connect");
+        return linked;
+    }
+
+    /// <summary>An authorized session of the in-process link, asked for without a prompt.</summary>
+    public static string BeginSession(string tech = "Ann")
+    {
+        var id = Linked();
+        Settings.Current.Permission = 0;
+        Settings.Current.SetCode(null);
+        int after = Last(id);
+        Push(id, new { t = "session", tech });
+        Assert.True(Next(id, "session", ref after).GetProperty("ok").GetBoolean());
+        Assert.True(Link.Authorized);
+        return id;
+    }
+
+    public static void EndSession()
+    {
+        int after = Last(linked);
+        Push(linked, new { t = "end" });
+        Next(linked, "ended", ref after);
+        Assert.False(Link.Authorized);
+    }
 
     // ---- the program as its own process ----
 
