@@ -1,2 +1,2 @@
 // SKELETON: to be written
-static class ClipSync { public static void Start() {} }
+static class ClipSync { public static void Start() {} public static void FromTech(string text) {} }
