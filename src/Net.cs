@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 /// is set, accepting only the server certificate whose SHA-256 it names (hex, colons allowed).
 /// </summary>
 static class Net {
+    // .NET Framework allows two connections to a server at a time; the link keeps one open for good.
+    static Net() => ServicePointManager.DefaultConnectionLimit = 16;
+
     public static HttpClient Http(string pin) {
         var s = Settings.Current;
         var h = new HttpClientHandler();

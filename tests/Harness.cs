@@ -43,6 +43,7 @@ public static class H
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(Temp, "registry")).FullName);
+        ServicePointManager.DefaultConnectionLimit = 16;
         int port = FreePort();
         Server = "http://127.0.0.1:" + port;
         server = Process.Start(new ProcessStartInfo("dotnet",
