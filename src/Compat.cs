@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 static class Compat
 {
     static readonly ConditionalWeakTable<TextBox, string> placeholders = new();
-    static readonly float dpi = ScreenDpi();
+    internal static float dpi = ScreenDpi();
 
     static float ScreenDpi()
     {
