@@ -24,13 +24,10 @@ static class Installer {
     /// <summary>The install folder: DALNELIO_INSTALL_DIR, else DalneLio under Program Files.</summary>
     static string Dir => Environment.GetEnvironmentVariable("DALNELIO_INSTALL_DIR") is { Length: > 0 } d ? d
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DalneLio");
-    static string Exe => Path.Combine(Dir, "DalneLio.exe");
+    static string Exe => Path.GetFullPath(Path.Combine(Dir, "DalneLio.exe"));
 
     /// <summary>Whether this process runs the installed copy.</summary>
-    public static bool IsInstalled => Same(Environment.ProcessPath!, Exe);
-
-    static bool Same(string a, string b) =>
-        string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
+    public static bool IsInstalled => string.Equals(Environment.ProcessPath, Exe, StringComparison.OrdinalIgnoreCase);
 
     public static void Install(string[] args) {
         Log.Write($"installing v{SysInfo.Version} into {Dir}");
@@ -48,9 +45,9 @@ static class Installer {
         string src = Path.GetDirectoryName(Environment.ProcessPath)!;
         Directory.CreateDirectory(Dir);
         foreach (var f in Directory.GetFiles(src, "*.dll").Concat(Directory.GetFiles(src, "*.so")))
-            Put(f, Path.Combine(Dir, Path.GetFileName(f)), (a, b) => File.Copy(a, b));
+            Put(f, Path.Combine(Dir, Path.GetFileName(f)), File.Copy);
         if (File.Exists(Environment.ProcessPath + ".config"))
-            Put(Environment.ProcessPath + ".config", Exe + ".config", (a, b) => File.Copy(a, b));
+            Put(Environment.ProcessPath + ".config", Exe + ".config", File.Copy);
         Put(Environment.ProcessPath!, Exe, Deploy.CopyWithoutConfig);
 
         DataAcl.Lock(Settings.Dir, Run, Log.Write);
@@ -90,7 +87,8 @@ static class Installer {
                 if (h == IntPtr.Zero) continue;
                 var sb = new StringBuilder(1024);
                 int n = sb.Capacity;
-                bool ours = QueryFullProcessImageName(h, 0, sb, ref n) && Same(sb.ToString(), Exe) && p.Id != Process.GetCurrentProcess().Id;
+                bool ours = QueryFullProcessImageName(h, 0, sb, ref n) && p.Id != Process.GetCurrentProcess().Id &&
+                    string.Equals(sb.ToString(), Exe, StringComparison.OrdinalIgnoreCase);
                 CloseHandle(h);
                 if (!ours) continue;
                 try { p.Kill(); p.WaitForExit(10000); Log.Write("ended process " + p.Id); }

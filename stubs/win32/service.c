@@ -9,7 +9,6 @@
 #include "win32.h"
 #include <errno.h>
 #include <fcntl.h>
-#include <poll.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdlib.h>
@@ -32,7 +31,6 @@ typedef struct { DWORD type, state, accepted, exitCode, specificExitCode, checkP
 static int wake[2] = { -1, -1 };          /* 'T' on SIGTERM, 'S' once the service reports STOPPED */
 static HandlerFn handler;
 static void *handler_ctx;
-static WCHAR *service_name;
 
 static void on_term(int sig) { char c = 'T'; if (write(wake[1], &c, 1) < 0) {} }
 
@@ -48,7 +46,6 @@ BOOL StartServiceCtrlDispatcherW(SERVICE_TABLE_ENTRYW *table) {
     stub_record("StartServiceCtrlDispatcherW %s", name);
     free(name);
     if (pipe2(wake, O_CLOEXEC) != 0) return 0;
-    service_name = table->name;
     struct sigaction sa = { 0 };
     sa.sa_handler = on_term;
     sigaction(SIGTERM, &sa, NULL);
