@@ -10,6 +10,14 @@ public class EnrollTests : Base
     [Fact]
     public void TheSetupFormEnrollsWithTheRightKeyOnly()
     {
+        var file = Path.Combine(Settings.Dir, "settings.json");   // this process's identity is the link's: kept
+        var before = File.Exists(file) ? File.ReadAllText(file) : null;
+        try { EnrollFromTheForm(); }
+        finally { if (before != null) File.WriteAllText(file, before); else File.Delete(file); Settings.Load(); }
+    }
+
+    static void EnrollFromTheForm()
+    {
         var f = H.OnUi(() => SetupForm.Create("setup-pc"));
         H.OnUi(f.Show);
         string Connect(string server, string key) {
