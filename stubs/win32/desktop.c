@@ -33,3 +33,21 @@ __attribute__((constructor)) static void loaded(void) { stub_touch_input(); }
 
 typedef struct { DWORD cbSize; DWORD dwTime; } LASTINPUTINFO;
 BOOL GetLastInputInfo(LASTINPUTINFO *p) { p->dwTime = stub_last_input; return 1; }
+
+/* Input is recorded, not played: one line per INPUT, and it counts as the user's last input. */
+typedef struct { int32_t dx, dy; DWORD mouseData, dwFlags, time; uintptr_t extra; } MOUSEINPUT;
+typedef struct { uint16_t wVk, wScan; DWORD dwFlags, time; uintptr_t extra; } KEYBDINPUT;
+typedef struct { DWORD type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
+
+DWORD SendInput(DWORD n, INPUT *in, int size) {
+    if (size != (int)sizeof(INPUT)) return 0;
+    for (DWORD i = 0; i < n; i++) {
+        if (in[i].type == 0)
+            stub_record("SendInput mouse x=%d y=%d data=%d flags=%04x", in[i].u.mi.dx, in[i].u.mi.dy,
+                (int32_t)in[i].u.mi.mouseData, in[i].u.mi.dwFlags);
+        else if (in[i].type == 1)
+            stub_record("SendInput key vk=%u flags=%x", in[i].u.ki.wVk, in[i].u.ki.dwFlags);
+    }
+    stub_touch_input();
+    return n;
+}
