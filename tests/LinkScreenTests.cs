@@ -18,23 +18,23 @@ public class LinkScreenTests : Base
     {
         var id = H.BeginSession();
         Rectangle s = Screen.PrimaryScreen.Bounds;
-        int after = H.Last(id);
-        H.Push(id, new { t = "opts", res = 75, q = 35 });
-        JsonElement f = default;
-        // Frames taken before the options came may still be on their way.
-        Assert.True(H.Until(() => (f = H.Next(id, "frame", ref after)).GetProperty("w").GetInt32() == s.Width * 3 / 4));
-        using (var img = Image.FromStream(new MemoryStream(Convert.FromBase64String(f.GetProperty("d").GetString()))))
-            Assert.Equal((s.Width * 3 / 4, s.Height * 3 / 4, s.Height * 3 / 4), (img.Width, img.Height, f.GetProperty("h").GetInt32()));
+        try
+        {
+            int after = H.Last(id);
+            H.Push(id, new { t = "opts", res = 75, q = 35 });
+            JsonElement f = default;
+            // Frames taken before the options came may still be on their way.
+            Assert.True(H.Until(() => (f = H.Next(id, "frame", ref after)).GetProperty("w").GetInt32() == s.Width * 3 / 4));
+            using (var img = Image.FromStream(new MemoryStream(Convert.FromBase64String(f.GetProperty("d").GetString()))))
+                Assert.Equal((s.Width * 3 / 4, s.Height * 3 / 4, s.Height * 3 / 4), (img.Width, img.Height, f.GetProperty("h").GetInt32()));
 
-        // Low bandwidth: the Lb picture size, and nothing more while the screen is still.
-        H.Push(id, new { t = "opts", lb = 1 });
-        Assert.True(H.Until(() => H.Next(id, "frame", ref after).GetProperty("w").GetInt32() == s.Width * Opts.LbScale / 100));
-        Thread.Sleep(500);
-        Assert.Empty(H.Sent(id, "frame", H.Last(id), 1500));
-
-        H.Push(id, new { t = "opts", lb = 0 });
-        H.Next(id, "frame", ref after);
-        H.EndSession();
+            // Low bandwidth: the Lb picture size, and nothing more while the screen is still.
+            H.Push(id, new { t = "opts", lb = 1 });
+            Assert.True(H.Until(() => H.Next(id, "frame", ref after).GetProperty("w").GetInt32() == s.Width * Opts.LbScale / 100));
+            Thread.Sleep(500);
+            Assert.Empty(H.Sent(id, "frame", H.Last(id), 1500));
+        }
+        finally { H.EndSession(); }
         Thread.Sleep(500);
         Assert.Empty(H.Sent(id, "frame", H.Last(id), 1000));
     }
