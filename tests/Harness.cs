@@ -51,7 +51,7 @@ public static class H
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         server.OutputDataReceived += (_, _) => { };
         server.BeginOutputReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { server.Kill(); } catch { } };
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => { try { server.Kill(); } catch { } };
         Until(() => { try { return http.GetAsync(Server + "/api/devices").Result.IsSuccessStatusCode; } catch { return false; } }, 30000);
         StartUiThread();
     }
