@@ -174,6 +174,25 @@ public class ServiceTests : Base, IClassFixture<ServiceVersion>
     }
 
     [Fact]
+    public void ChatGoesBothWaysThroughTheAgentAndTheCompanion()
+    {
+        var id = v.Id;
+        int after = H.Last(id);
+        H.Push(id, new { t = "session", tech = "Ann" });
+        X.Click("Allow");
+        H.Next(id, "session", ref after);
+        H.Push(id, new { t = "chat", text = "Hello from Ann", from = "Ann" });
+        const string chat = "RalriTra - chat with your technician";
+        Assert.True(H.Until(() => X.Names().Contains(chat)));
+        X.Keys("thanks", "Return");
+        Assert.Equal("thanks", H.Next(id, "chat", ref after).GetProperty("m").GetString());
+        H.Push(id, new { t = "chatclose" });
+        Assert.True(H.Until(() => !X.Names().Contains(chat)));
+        H.Push(id, new { t = "end" });
+        H.Next(id, "ended", ref after);
+    }
+
+    [Fact]
     public void RestartStreamerEndsTheAgentAndTheServiceStartsItAgain()
     {
         var id = v.Id;
