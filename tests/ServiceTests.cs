@@ -69,7 +69,7 @@ static class X
 
     public static List<string> Names() => Windows().Select(w => w.name).ToList();
 
-    static Rectangle Find(string name)
+    public static Rectangle Find(string name)
     {
         Rectangle r = default;
         Assert.True(H.Until(() => (r = Windows().LastOrDefault(w => w.name == name).r) != default), name + " is not shown");
@@ -78,11 +78,11 @@ static class X
 
     public static void Click(string name) { var r = Find(name); Click(r.X + r.Width / 2, r.Y + r.Height / 2); }
 
-    static void Click(int x, int y)
+    public static void Click(int x, int y, uint button = 1)
     {
         XTestFakeMotionEvent(d, -1, x, y, IntPtr.Zero);
-        XTestFakeButtonEvent(d, 1, true, IntPtr.Zero);
-        XTestFakeButtonEvent(d, 1, false, IntPtr.Zero);
+        XTestFakeButtonEvent(d, button, true, IntPtr.Zero);
+        XTestFakeButtonEvent(d, button, false, IntPtr.Zero);
         XFlush(d);
         Thread.Sleep(500);
     }
