@@ -1,6 +1,6 @@
 /*
- * The Windows service DalneLioSvc. ServiceBase needs the .NET service host, so the service control
- * manager is reached through advapi32 itself: Run hands ServiceMain to the dispatcher, which returns
+ * The Windows service DalneLioSvc. The service control manager is reached through advapi32 itself
+ * (under Mono ServiceBase.Run does nothing): Run hands ServiceMain to the dispatcher, which returns
  * once the service reports itself stopped. ServiceMain reports the service running, takes the
  * computer out of a safe-mode boot that SafeBoot marked, and starts the thread that keeps the agent
  * running: this program with --agent, under the service's own token moved into the console session
