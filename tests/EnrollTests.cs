@@ -2,7 +2,6 @@ using System.Diagnostics;
 
 public class EnrollTests : Base
 {
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
     static JsonElement? ByName(string name) =>
         H.Get("/api/devices").EnumerateArray().Where(d => d.GetProperty("name").GetString() == name).Cast<JsonElement?>().FirstOrDefault();
@@ -21,10 +20,10 @@ public class EnrollTests : Base
         var f = H.OnUi(() => SetupForm.Create("setup-pc"));
         H.OnUi(f.Show);
         string Connect(string server, string key) {
-            var boxes = H.OnUi(() => All(f).OfType<TextBox>().ToList());
-            H.OnUi(() => { boxes[0].Text = server; boxes[1].Text = key; All(f).OfType<Button>().Single().PerformClick(); });
-            H.Until(() => H.OnUi(() => All(f).OfType<Button>().Single().Enabled && All(f).OfType<Label>().Any(l => l.ForeColor == Color.Firebrick && l.Text != "")) || f.DialogResult == DialogResult.OK);
-            return H.OnUi(() => All(f).OfType<Label>().Single(l => l.ForeColor == Color.Firebrick).Text);
+            var boxes = H.OnUi(() => H.All(f).OfType<TextBox>().ToList());
+            H.OnUi(() => { boxes[0].Text = server; boxes[1].Text = key; H.All(f).OfType<Button>().Single().PerformClick(); });
+            H.Until(() => H.OnUi(() => H.All(f).OfType<Button>().Single().Enabled && H.All(f).OfType<Label>().Any(l => l.ForeColor == Color.Firebrick && l.Text != "")) || f.DialogResult == DialogResult.OK);
+            return H.OnUi(() => H.All(f).OfType<Label>().Single(l => l.ForeColor == Color.Firebrick).Text);
         }
         Assert.Equal("Enter the server address and enrollment key.", Connect(H.Server, " "));
         Assert.Equal("That enrollment key was not accepted.", Connect(H.Server, "wrong"));
@@ -83,7 +82,7 @@ public class EnrollTests : Base
         var id = H.Linked();
         var f = H.OnUi(() => new SettingsForm());
         H.OnUi(f.ShowFront);
-        Ui.Host.BeginInvoke(new Action(() => All(f).OfType<Button>().First(b => b.Text == "Rename").PerformClick()));
+        Ui.Host.BeginInvoke(new Action(() => H.All(f).OfType<Button>().First(b => b.Text == "Rename").PerformClick()));
         Form prompt = null;
         Assert.True(H.Until(() => (prompt = H.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Computer name"))) != null));
         H.OnUi(() => { prompt.Controls.OfType<TextBox>().Single().Text = "renamed-pc"; prompt.AcceptButton.PerformClick(); });

@@ -91,6 +91,8 @@ public static class H
     }
 
     public static T OnUi<T>(Func<T> f) => (T)Ui.Host.Invoke(f);
+    /// <summary>Every control inside c, at any depth.</summary>
+    public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
     public static void OnUi(Action a) => Ui.Host.Invoke(a);
 
     // ---- the technician, through the stand-in server ----

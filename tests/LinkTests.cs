@@ -92,7 +92,7 @@ public class LinkTests : Base
         Link.Notify(new string('x', 3000));
         Assert.True(H.Until(() => State.Sent > 3000));
         H.OnUi(f.ShowFront);
-        var labels = H.OnUi(() => Controls(f).OfType<Label>().Select(l => l.Text).ToList());
+        var labels = H.OnUi(() => H.All(f).OfType<Label>().Select(l => l.Text).ToList());
         Assert.Contains("Bea is connected to this computer", labels);
         Assert.Contains("Bea", labels);
         Assert.Contains(labels, l => l.EndsWith(" KB") && l != "0.0 KB");
@@ -101,5 +101,4 @@ public class LinkTests : Base
         H.OnUi(f.Dispose);
     }
 
-    static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => Controls(x).Prepend(x));
 }

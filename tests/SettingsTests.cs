@@ -1,7 +1,6 @@
 public class SettingsTests : Base
 {
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-    static T Find<T>(Control f, string text) where T : Control => All(f).OfType<T>().First(c => c.Text.StartsWith(text));
+    static T Find<T>(Control f, string text) where T : Control => H.All(f).OfType<T>().First(c => c.Text.StartsWith(text));
 
     static SettingsForm Window(int page)
     {
@@ -20,17 +19,17 @@ public class SettingsTests : Base
         H.OnUi(() => {
             Find<CheckBox>(f, "Enable auto launch").Checked = false;
             Find<CheckBox>(f, "Keep this computer awake").Checked = true;
-            All(f).OfType<NumericUpDown>().First().Value = 90;
+            H.All(f).OfType<NumericUpDown>().First().Value = 90;
             f.SelectPage(2);
             Find<RadioButton>(f, "No permission required").Checked = true;
             Find<CheckBox>(f, "Lock this computer at the end").Checked = true;
             Find<CheckBox>(f, "Lock this computer at the start").Checked = true;
             Find<CheckBox>(f, "Allow file transfer").Checked = false;
             f.SelectPage(3);
-            var boxes = All(f).OfType<TextBox>().Where(t => t.Visible).ToList();
+            var boxes = H.All(f).OfType<TextBox>().Where(t => t.Visible).ToList();
             boxes[0].Text = "proxy.example"; boxes[1].Text = "3128";
             Find<Button>(f, "Apply").PerformClick();
-            All(f).OfType<ComboBox>().First().SelectedIndex = 2;
+            H.All(f).OfType<ComboBox>().First().SelectedIndex = 2;
         });
         Close(f);
 
@@ -43,13 +42,13 @@ public class SettingsTests : Base
         H.OnUi(() => {
             Assert.False(Find<CheckBox>(f, "Enable auto launch").Checked);
             Assert.True(Find<CheckBox>(f, "Keep this computer awake").Checked);
-            Assert.Equal(90, All(f).OfType<NumericUpDown>().First().Value);
+            Assert.Equal(90, H.All(f).OfType<NumericUpDown>().First().Value);
             Assert.True(Find<RadioButton>(f, "No permission required").Checked);
             Assert.True(Find<CheckBox>(f, "Lock this computer at the end").Checked);
             Assert.True(Find<CheckBox>(f, "Lock this computer at the start").Checked);
             Assert.False(Find<CheckBox>(f, "Allow file transfer").Checked);
-            Assert.Equal("proxy.example", All(f).OfType<TextBox>().First(t => t.Text == "proxy.example").Text);
-            Assert.Equal(2, All(f).OfType<ComboBox>().First().SelectedIndex);
+            Assert.Equal("proxy.example", H.All(f).OfType<TextBox>().First(t => t.Text == "proxy.example").Text);
+            Assert.Equal(2, H.All(f).OfType<ComboBox>().First().SelectedIndex);
         });
         Close(f);
         Assert.Equal(80, Settings.Current.Quality);
@@ -64,10 +63,10 @@ public class SettingsTests : Base
         var f = Window(2);
         string Save(bool require, string code, string confirm) => H.OnUi(() => {
             Find<RadioButton>(f, require ? "Require security code" : "No additional password").Checked = true;
-            var boxes = All(f).OfType<TextBox>().Where(t => t.UseSystemPasswordChar).ToList();
+            var boxes = H.All(f).OfType<TextBox>().Where(t => t.UseSystemPasswordChar).ToList();
             boxes[0].Text = code; boxes[1].Text = confirm;
             Find<Button>(f, "Save").PerformClick();
-            return All(f).OfType<Label>().First(l => l.Text.StartsWith("Security code") || l.Text.StartsWith("Use 8") || l.Text.StartsWith("The codes")).Text;
+            return H.All(f).OfType<Label>().First(l => l.Text.StartsWith("Security code") || l.Text.StartsWith("Use 8") || l.Text.StartsWith("The codes")).Text;
         });
 
         Assert.StartsWith("Use 8 to 20", Save(true, "", ""));
