@@ -208,7 +208,7 @@ static class P {
     public static async Task Enroll(string server, string key, string name, DeployCfg d = null,
         bool isCode = false) {
         server = server.Trim().TrimEnd('/');
-        if (!server.Contains("://")) server = "http://" + server;
+        if (!server.Contains("://")) server = "https://" + server;
         using var h = Net.Http(d?.Pin ?? "");
         h.DefaultRequestHeaders.Add(isCode ? "X-Install-Code" : "X-Enroll-Key", key);
         var r = await h.PostAsJsonAsync(server + "/api/enroll", new {
@@ -249,7 +249,7 @@ static class Sys {
         try {
             using var k = Microsoft.Win32.Registry.CurrentUser
                 .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)!;
-            if (Settings.Current.AutoLaunch && Environment.GetCommandLineArgs().Contains("--autostart"))
+            if (Settings.Current.AutoLaunch)
                 k.SetValue("DalneLio", $"\"{Environment.ProcessPath}\" --background");
             else if (!Settings.Current.AutoLaunch)
                 k.DeleteValue("DalneLio", false);

@@ -50,6 +50,13 @@ public class EnrollTests : Base
         try { Assert.True(H.LogHas(data, "enroll failed: ")); }
         finally { H.Kill(p); }
         Assert.False(File.Exists(Path.Combine(data, "settings.json")));
+
+        // an address without a scheme is reached over HTTPS, which the stand-in does not speak
+        data = H.NewDataDir("bare");
+        p = H.Start(data, $"--server {H.Server.Substring("http://".Length)} --key {H.Key} --name bare-pc");
+        try { Assert.True(H.LogHas(data, "enroll failed: ")); }
+        finally { H.Kill(p); }
+        Assert.Null(ByName("bare-pc"));
     }
 
     [Fact]

@@ -11,11 +11,17 @@ public class SettingsTests : Base
 
     static void Close(Form f) => H.OnUi(f.Dispose);
 
+    // the per-user Run entry, in the key Windows always has
+    static object RunEntry() { using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"); return k.GetValue("DalneLio"); }
+
     [Fact]
     public void EveryControlChangesItsSettingAndIsShownAfterARestart()
     {
         Settings.Load();
         var f = Window(1);
+        RunEntry();
+        H.OnUi(() => { Find<CheckBox>(f, "Enable auto launch").Checked = false; Find<CheckBox>(f, "Enable auto launch").Checked = true; });
+        Assert.EndsWith("\" --background", (string)RunEntry());
         H.OnUi(() => {
             Find<CheckBox>(f, "Enable auto launch").Checked = false;
             Find<CheckBox>(f, "Keep this computer awake").Checked = true;
@@ -35,6 +41,7 @@ public class SettingsTests : Base
 
         var saved = H.SavedSettings(Settings.Dir);
         Assert.False(saved.GetProperty("AutoLaunch").GetBoolean());
+        Assert.Null(RunEntry());
         Assert.Equal(3128, saved.GetProperty("ProxyPort").GetInt32());
 
         Settings.Load();

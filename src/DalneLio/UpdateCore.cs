@@ -157,11 +157,12 @@ public static class UpdateCore
                     // aborts before that chunk is written.
                     total += n;
                     // Do not let a connection that gives more than promised fill the disk.
-                    if (total > o.Size) return Fail(part, "the file is bigger than it should be");
+                    if (total > o.Size) { dst.Dispose(); return Fail(part, "the file is bigger than it should be"); }
                     await dst.WriteAsync(buf.AsMemory(0, n), ct);
                 }
                 // And one that gives less would fail the checksum anyway, but saying so
                 // tells a cut-off apart from a hash mismatch.
+                dst.Dispose();
                 if (total != o.Size) return Fail(part, "the file is the wrong size");
             }
             // HashFile returns uppercase hex, while the offer may carry lowercase, so case is
@@ -170,7 +171,8 @@ public static class UpdateCore
                 return Fail(part, "the file does not match its checksum");
             // The name alone is not the identity: a file can carry a different build
             // stamped into it. Compared at major.minor.build, as everything else is.
-            if (FileVersion(part) != new Version(o.Version).ToString(3))
+            TryVer(o.Version, out var signed);
+            if (FileVersion(part) != signed.ToString(3))
                 return Fail(part, "the file's own version is not the signed version");
             File.Move(part, dest, overwrite: true);
             return (true, "");
