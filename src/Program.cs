@@ -251,7 +251,7 @@ static class Sys {
                 .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)!;
             if (Settings.Current.AutoLaunch)
                 k.SetValue("DalneLio", $"\"{Environment.ProcessPath}\" --background");
-            else if (!Settings.Current.AutoLaunch)
+            else
                 k.DeleteValue("DalneLio", false);
         } catch (Exception e) { Log.Write("autolaunch: " + e.Message); }
     }

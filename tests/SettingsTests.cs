@@ -20,7 +20,7 @@ public class SettingsTests : Base
         Settings.Load();
         var f = Window(1);
         RunEntry();
-        H.OnUi(() => { Find<CheckBox>(f, "Enable auto launch").Checked = false; Find<CheckBox>(f, "Enable auto launch").Checked = true; });
+        H.OnUi(() => { var box = Find<CheckBox>(f, "Enable auto launch"); box.Checked = false; box.Checked = true; });
         Assert.EndsWith("\" --background", (string)RunEntry());
         H.OnUi(() => {
             Find<CheckBox>(f, "Enable auto launch").Checked = false;
