@@ -78,6 +78,9 @@ static class X
 
     public static void Click(string name) { var r = Find(name); Click(r.X + r.Width / 2, r.Y + r.Height / 2); }
 
+    /// <summary>Answers the permission prompt, and waits until it is gone, so the next prompt's button is not this one.</summary>
+    public static void Answer(string button) { Click(button); Assert.True(H.Until(() => !Names().Contains(button)), "the prompt is still shown"); }
+
     public static void Click(int x, int y, uint button = 1)
     {
         XTestFakeMotionEvent(d, -1, x, y, IntPtr.Zero);
@@ -163,13 +166,13 @@ public class ServiceTests : Base, IClassFixture<ServiceVersion>
         var id = v.Id;
         int after = H.Last(id);
         H.Push(id, new { t = "session", tech = "Ann" });
-        X.Click("Allow");
+        X.Answer("Allow");
         Assert.True(H.Next(id, "session", ref after).GetProperty("ok").GetBoolean());
         H.Push(id, new { t = "end" });
         H.Next(id, "ended", ref after);
 
         H.Push(id, new { t = "session", tech = "Bob" });
-        X.Click("Deny");
+        X.Answer("Deny");
         Assert.Equal("denied", H.Next(id, "session", ref after).GetProperty("why").GetString());
     }
 
@@ -179,7 +182,7 @@ public class ServiceTests : Base, IClassFixture<ServiceVersion>
         var id = v.Id;
         int after = H.Last(id);
         H.Push(id, new { t = "session", tech = "Ann" });
-        X.Click("Allow");
+        X.Answer("Allow");
         H.Next(id, "session", ref after);
         H.Push(id, new { t = "chat", text = "Hello from Ann", from = "Ann" });
         const string chat = "RalriTra - chat with your technician";
