@@ -48,7 +48,7 @@ static partial class Link
             var d = Deploy.Read() ?? s.Pending();
             if (d == null) { State.Conn = "Not registered with a server"; return; }
             State.Conn = "Registering with the server...";
-            await P.Enroll(d.Server, d.Key, s.ComputerName != "" ? s.ComputerName : Environment.MachineName, d);
+            await Program.Enroll(d.Server, d.Key, s.ComputerName != "" ? s.ComputerName : Environment.MachineName, d);
             s = Settings.Current;
         }
         State.Conn = "Connecting...";

@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
-static class P {
+static class Program {
     [DllImport("user32.dll")]
     static extern bool SetProcessDPIAware();
 

@@ -297,10 +297,10 @@ internal class SettingsForm : Form
             if (string.IsNullOrWhiteSpace(n)) return;
             S.ComputerName = n.Trim();
             name.Text = S.ComputerName;
-            // In the UI role the new name is sent through UiClient; otherwise P.Rename runs on a
+            // In the UI role the new name is sent through UiClient; otherwise Program.Rename runs on a
             // background task and its result is not awaited.
             if (Role.IsUi) UiClient.Send(new { t = "rename", name = S.ComputerName });
-            else _ = Task.Run(() => P.Rename(S.ComputerName));
+            else _ = Task.Run(() => Program.Rename(S.ComputerName));
         });
         nameRow.Controls.Add(name); nameRow.Controls.Add(rename);
         pg.Controls.Add(nameRow);

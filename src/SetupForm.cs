@@ -1,8 +1,8 @@
 /*
  * A fixed-size dialog collects the server address, enrollment key and computer name, then calls
- * P.Enroll when the button is pressed. The constructor lays out a dark header and three labelled
+ * Program.Enroll when the button is pressed. The constructor lays out a dark header and three labelled
  * text boxes at absolute pixel positions, designed at 96 DPI and scaled for other screens. Run
- * shows the dialog modally and returns true only after P.Enroll completes without throwing,
+ * shows the dialog modally and returns true only after Program.Enroll completes without throwing,
  * because only then is DialogResult set to OK. A failure keeps the dialog open, shows a message
  * under the button and re-enables the button so the user can try again.
  */
@@ -113,7 +113,7 @@ internal class SetupForm : Form
             {
                 // The address is passed untrimmed while the key and name are trimmed; the last two
                 // arguments are fixed as null and false.
-                await P.Enroll(server.Text, key.Text.Trim(),
+                await Program.Enroll(server.Text, key.Text.Trim(),
                     name.Text.Trim() == "" ? pcName : name.Text.Trim(), null, false);
                 // Setting DialogResult on a modal form closes it, and ShowDialog in Run then
                 // returns OK.

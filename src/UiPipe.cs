@@ -297,7 +297,7 @@ static class UiPipe
             }
             case "rename":                           // this agent's name
                 // A missing or null name reaches Rename as an empty string.
-                P.Rename(root.GetProperty("name").GetString() ?? "");
+                Program.Rename(root.GetProperty("name").GetString() ?? "");
                 break;
         }
     }

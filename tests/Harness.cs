@@ -132,7 +132,7 @@ public static class H
     public static string Linked()
     {
         if (linked != null) return linked;
-        P.Enroll(Server, Key, "test-pc").GetAwaiter().GetResult();
+        Program.Enroll(Server, Key, "test-pc").GetAwaiter().GetResult();
         linked = Settings.Current.DeviceId;
         _ = Task.Run(Link.Loop);
         Assert.True(Until(() => Device(linked).GetProperty("online").GetBoolean()), "the link did not connect");
