@@ -76,7 +76,7 @@ internal static class Files
     // clipboard files are staged by the device process and ours live there
     // too, so they must keep working - and IsInsideStaging stops a browse of
     // those staged copies redirecting to the interactive account.
-    private static T U<T>(string path, Func<T> f) =>
+    private static T AsUser<T>(string path, Func<T> f) =>
         PathPolicy.IsInsideStaging(path, ClipDir) ? f() : UserCtx.As(f!);
 
     // File operations run one at a time; the network reader never waits on disk.
@@ -152,7 +152,7 @@ internal static class Files
 
     /// <summary>
     /// Runs on the caller's thread and only checks the switch there. Everything else is queued in
-    /// arrival order, so fput, fchunk and fend reach StartUpload, Chunk_ and EndUpload in sequence.
+    /// arrival order, so fput, fchunk and fend reach StartUpload, WriteChunk and EndUpload in sequence.
     /// </summary>
     public static void Handle(string t, JsonElement e)
     {
@@ -182,7 +182,7 @@ internal static class Files
                             var full = Path.Combine(Arg(e, "p"), SafeName(Str(e, "n")));
                             // CreateDirectory also succeeds when the folder already exists, so a
                             // repeated create reports ok.
-                            U(full, () => Directory.CreateDirectory(full));
+                            AsUser(full, () => Directory.CreateDirectory(full));
                             Log.Write("file: new folder " + Str(e, "n"));
                             await Res(id, true);
                             break;
@@ -193,7 +193,7 @@ internal static class Files
                             if (Protected(full)) { await Res(id, false, "That location is protected."); break; }
                             // A folder is removed with everything in it. A missing file does not
                             // make File.Delete throw, so that case also reports ok.
-                            U(full, () => { if (Directory.Exists(full)) Directory.Delete(full, true); else File.Delete(full); return 0; });
+                            AsUser(full, () => { if (Directory.Exists(full)) Directory.Delete(full, true); else File.Delete(full); return 0; });
                             Log.Write("file: deleted " + full);
                             await Res(id, true);
                             break;
@@ -207,7 +207,7 @@ internal static class Files
                             var dest = Path.Combine(Path.GetDirectoryName(full)!, SafeName(Str(e, "n")));
                             // Neither move overwrites: an existing target throws, and the catch
                             // below reports that as a failure.
-                            U(full, () => { if (Directory.Exists(full)) Directory.Move(full, dest); else File.Move(full, dest); return 0; });
+                            AsUser(full, () => { if (Directory.Exists(full)) Directory.Move(full, dest); else File.Move(full, dest); return 0; });
                             Log.Write("file: renamed " + full);
                             await Res(id, true);
                             break;
@@ -220,11 +220,11 @@ internal static class Files
                         break;
                     case "fput":
                         // A missing or non-integer size counts as 0, which passes StartUpload's
-                        // check; Chunk_ still limits the written length.
+                        // check; WriteChunk still limits the written length.
                         StartUpload(id, Arg(e, "p"), e.TryGetProperty("s", out var sz) && sz.TryGetInt64(out var n) ? n : 0);
                         break;
                     case "fchunk":
-                        Chunk_(id, Str(e, "d"));
+                        WriteChunk(id, Str(e, "d"));
                         break;
                     case "fend":
                         EndUpload(id);
@@ -354,7 +354,7 @@ internal static class Files
         {
             try
             {
-                (FileInfo fi, FileStream? fs) = U(p, () =>
+                (FileInfo fi, FileStream? fs) = AsUser(p, () =>
                 {
                     var f = new FileInfo(p);
                     // Existence and size are checked together, and the null stream tells the
@@ -398,16 +398,16 @@ internal static class Files
         var temp = dest + ".ckpart";
         // Open the partial file as the person at the machine (staged copies
         // excepted), creating the staging folder a clipboard upload needs.
-        var (err, fsIn) = U(dest, () =>
+        var (err, fsIn) = AsUser(dest, () =>
         {
             // A clipboard upload creates its staging subfolder on demand; ordinary destinations
             // must already exist.
             if (PathPolicy.IsInsideStaging(dest, ClipDir)) Directory.CreateDirectory(dir!);
-            if (!Directory.Exists(dir)) return ((string?)"The destination folder does not exist.", (FileStream?)null);
-            if (Directory.Exists(dest)) return ((string?)"A folder with that name already exists.", (FileStream?)null);
+            if (!Directory.Exists(dir)) return ("The destination folder does not exist.", (FileStream?)null);
+            if (Directory.Exists(dest)) return ("A folder with that name already exists.", (FileStream?)null);
             // FileMode.Create truncates any ".ckpart" left from an earlier attempt, and the
             // destination stays untouched until fend.
-            return ((string?)null, (FileStream?)new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536));
+            return ((string?)null, new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536));
         });
         if (err != null || fsIn == null) { Res(id, false, err); return; }
         // A second fput with the same id replaces the earlier entry in the dictionary.
@@ -416,7 +416,7 @@ internal static class Files
         Res(id, true);
     }
 
-    private static void Chunk_(int id, string b64)
+    private static void WriteChunk(int id, string b64)
     {
         // Pieces for an id that was cancelled, finished or never opened are dropped without a
         // reply.
@@ -438,7 +438,7 @@ internal static class Files
         // FileShare.None.
         u.fs.Dispose();
         // Overwrite is true, so an existing file at the destination is replaced.
-        U(u.dest, () => { File.Move(u.temp, u.dest, true); return 0; });
+        AsUser(u.dest, () => { File.Move(u.temp, u.dest, true); return 0; });
         Link.SendJson(new { t = "fdone", id, ok = true });
     }
 
