@@ -18,7 +18,7 @@ static class UiClient
     /// <summary>
     /// Serializes writes from the UI thread and the pipe reader so that lines never interleave.
     /// </summary>
-    static readonly object wl = new();
+    static readonly object writeGate = new();
     static StreamWriter? writer;
     public static bool Connected;
 
@@ -37,7 +37,7 @@ static class UiClient
 
     public static void Send(object o)
     {
-        lock (wl)
+        lock (writeGate)
         {
             try { writer?.WriteLine(JsonSerializer.Serialize(o)); } catch { }
         }
@@ -56,7 +56,7 @@ static class UiClient
                 await s.ConnectAsync(2000);
                 var reader = new StreamReader(s, Encoding.UTF8);
                 var w = new StreamWriter(s, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-                lock (wl) { writer = w; }
+                lock (writeGate) { writer = w; }
                 Connected = true;
                 Log.Write("connected to the streamer service");
                 // The cap is larger than the service's because state lines can carry the whole
@@ -73,7 +73,7 @@ static class UiClient
             {
                 // Clears the writer and resets the displayed status so the window shows that it is
                 // waiting rather than stale session data.
-                lock (wl) { writer = null; }
+                lock (writeGate) { writer = null; }
                 if (Connected) Log.Write("lost the streamer service");
                 Connected = false;
                 State.Conn = "Waiting for the streamer service...";

@@ -33,7 +33,7 @@ static class UiPipe
     /// Serializes every write so that lines from the push loop, Ask and Handle never interleave on
     /// the pipe.
     /// </summary>
-    static readonly object wl = new();
+    static readonly object writeGate = new();
     static StreamWriter? writer;   // null whenever no client is connected
     /// <summary>
     /// Read without the lock by the push loop and Ask, hence volatile.
@@ -156,7 +156,7 @@ static class UiPipe
                 var reader = new StreamReader(s, Encoding.UTF8);
                 var w = new StreamWriter(s, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
                 // Clearing lastSettings makes the PushState below include the full settings.
-                lock (wl) { writer = w; connected = true; lastSettings = ""; }   // push the state right away
+                lock (writeGate) { writer = w; connected = true; lastSettings = ""; }   // push the state right away
                 Log.Write("ui connected");
                 PushState();
                 // Ends when the window closes its end, since ReadLineCapped then returns null.
@@ -172,7 +172,7 @@ static class UiPipe
             catch (Exception ex) { Log.Write("ui pipe: " + ex.Message); await Task.Delay(1000); }
             finally
             {
-                lock (wl) { connected = false; writer = null; }
+                lock (writeGate) { connected = false; writer = null; }
                 // Completes every pending Ask with null so no caller waits out its full timeout.
                 foreach (var ask in asks.Values.ToList()) ask.TrySetResult(null);   // nobody to ask
                 Log.Write("ui disconnected");
@@ -186,7 +186,7 @@ static class UiPipe
     /// </summary>
     public static void Send(object o)
     {
-        lock (wl)
+        lock (writeGate)
         {
             try { writer?.WriteLine(JsonSerializer.Serialize(o)); } catch { }
         }
@@ -241,7 +241,7 @@ static class UiPipe
             recv = State.Recv,
             ms = State.Tech != "" ? Environment.TickCount64 - State.SessionStartTicks : 0L,
             // The settings only ride along when they changed (or on connect).
-            settings = (object?)sObj,
+            settings = sObj,
             svc = true
         });
     }
