@@ -55,9 +55,9 @@ static class Program {
         }
 
         bool agentArg = args.Contains("--agent");
-        bool serviceInstalled = !agentArg &&
+        bool asUi = !agentArg &&
             (args.Contains("--ui") || (!args.Contains("--legacy") && Role.ServiceInstalled()));
-        Role.Mode = agentArg ? Mode.Agent : serviceInstalled ? Mode.Ui : Mode.Legacy;
+        Role.Mode = agentArg ? Mode.Agent : asUi ? Mode.Ui : Mode.Legacy;
         if (Role.IsAgent) Log.FileName = "streamer.log";
         string instance = Role.IsAgent ? "Global\\DalneLioAgent"
             : Role.IsUi ? "DalneLioUi" : "DalneLioSingleton";
@@ -136,10 +136,8 @@ static class Program {
             tray.Text = on ? "DalneLio - a technician is connected" : "RalriTra Streamer";
         }
 
-        void Tick() => ApplyTray();
-
         var poll = new System.Windows.Forms.Timer { Interval = 700 };
-        poll.Tick += (_, _) => Tick();
+        poll.Tick += (_, _) => ApplyTray();
         poll.Start();
         Ui.Tray = tray;
 
