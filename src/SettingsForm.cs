@@ -77,18 +77,17 @@ internal class SettingsForm : Form
         side.Controls.Add(new Label { Text = "RalriTra", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 11F), Left = 66, Top = 16, AutoSize = true });
         side.Controls.Add(new Label { Text = "streamer", ForeColor = Brand.Cyan, Left = 67, Top = 38, AutoSize = true });
 
-        var names = PageNames;
         var icons = new[] { "monitor", "gear", "lock", "globe", "info" };
         // All pages are built here, before Show(0), so their refresh steps are already attached
         // when the first page is shown.
         var built = new Control[] { StatusPage(), SettingsPage(), SecurityPage(), AdvancedPage(), AboutPage() };
-        for (var i = 0; i < names.Length; i++)
+        for (var i = 0; i < PageNames.Length; i++)
         {
             // Copies the loop index because a for-loop variable is shared across iterations;
             // without the copy every nav item would show page 5.
             var idx = i;
             // Stacks nav items 48 px apart from 92, e.g. item 2 sits at Top 196.
-            var nav = new NavItem(icons[i], names[i]) { Left = 0, Top = 92 + (i * 48), Width = 190, Height = 44 };
+            var nav = new NavItem(icons[i], PageNames[i]) { Left = 0, Top = 92 + (i * 48), Width = 190, Height = 44 };
             nav.Click += (_, _) => Show(idx);
             side.Controls.Add(nav);
             navButtons.Add(nav);
