@@ -107,11 +107,11 @@ public static class UpdateCore
             if (r.StatusCode != HttpStatusCode.OK) return null;
             using var j = JsonDocument.Parse(await r.Content.ReadAsStringAsync(ct));
             // Missing or non-string fields read as "", which the check below then rejects.
-            static string s(string k, JsonElement e) =>
+            static string Str(string k, JsonElement e) =>
                 e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-            var o = new UpdateOffer(s("version", j.RootElement), s("sha256", j.RootElement),
-                                    j.RootElement.TryGetProperty("size", out var z) && z.TryGetInt64(out var zz) ? zz : 0,
-                                    s("sig", j.RootElement), s("notes", j.RootElement));
+            var o = new UpdateOffer(Str("version", j.RootElement), Str("sha256", j.RootElement),
+                                    j.RootElement.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var n) ? n : 0,
+                                    Str("sig", j.RootElement), Str("notes", j.RootElement));
             // A SHA-256 hex string is exactly 64 characters. A positive Size is also what lets
             // Download cap the body it reads.
             if (o.Version == "" || o.Sha256.Length != 64 || o.Sig == "" || o.Size <= 0) return null;
