@@ -4,6 +4,7 @@
  * impersonated call, and then closes it. When Role.IsAgent is false, the current process's own
  * identity is used instead.
  */
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 
@@ -18,17 +19,17 @@ namespace DalneLio;
 /// </summary>
 internal static class UserCtx
 {
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     private static extern uint WTSGetActiveConsoleSessionId();
-    [System.Runtime.InteropServices.DllImport("wtsapi32.dll", SetLastError = true)]
+    [DllImport("wtsapi32.dll", SetLastError = true)]
     private static extern bool WTSQueryUserToken(uint session, out nint token);
-    [System.Runtime.InteropServices.DllImport("wtsapi32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool WTSQuerySessionInformation(nint server, uint session, int info, out nint buf, out int bytes);
-    [System.Runtime.InteropServices.DllImport("wtsapi32.dll")]
+    [DllImport("wtsapi32.dll")]
     private static extern void WTSFreeMemory(nint p);
-    [System.Runtime.InteropServices.DllImport("userenv.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool GetUserProfileDirectory(nint token, StringBuilder path, ref int size);
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(nint h);
     /// <summary>
     /// Info-class values passed to WTSQuerySessionInformation to ask for the session's user name
@@ -61,8 +62,8 @@ internal static class UserCtx
         {
             // The returned buffer is a null-terminated UTF-16 string allocated by WTS, and it is
             // freed in finally whatever happens.
-            if (!WTSQuerySessionInformation(System.IntPtr.Zero, s, cls, out var buf, out _)) return ""; // session gone, or nobody there
-            try { return System.Runtime.InteropServices.Marshal.PtrToStringUni(buf) ?? ""; }
+            if (!WTSQuerySessionInformation(IntPtr.Zero, s, cls, out var buf, out _)) return ""; // session gone, or nobody there
+            try { return Marshal.PtrToStringUni(buf) ?? ""; }
             finally { WTSFreeMemory(buf); }
         }
         try
@@ -83,7 +84,7 @@ internal static class UserCtx
     public static string ProfileDir()
     {
         if (!Role.IsAgent)
-            return System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+            return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (!WTSQueryUserToken(ConsoleSession, out var t)) return "";
         try
         {
@@ -103,7 +104,7 @@ internal static class UserCtx
     {
         if (!Role.IsAgent) return f();
         if (!WTSQueryUserToken(ConsoleSession, out var t))
-            throw new System.InvalidOperationException("Nobody is signed in on this computer, so files cannot be reached.");
+            throw new InvalidOperationException("Nobody is signed in on this computer, so files cannot be reached.");
         // The handle owns the token and closes it after RunImpersonated returns.
         using var tok = new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(t);
         // f runs synchronously on this thread under the user's identity, and impersonation ends
@@ -113,5 +114,5 @@ internal static class UserCtx
     /// <summary>
     /// Wraps the action so it reuses the value-returning path; the 0 is discarded.
     /// </summary>
-    public static void As(System.Action a) => As(() => { a(); return 0; });
+    public static void As(Action a) => As(() => { a(); return 0; });
 }
